@@ -1,0 +1,5 @@
+using Microsoft.Win32;
+
+namespace Chartroom.App;
+
+internal enum EmailRoute { Outlook, Mapi, Fallback, Cancelled }

@@ -1,0 +1,6 @@
+using PDFiumCore;
+using System.Windows;
+
+namespace Chartroom.App;
+
+public sealed record SearchHit(int Page, IReadOnlyList<Rect> Rects);
