@@ -1,0 +1,217 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using Chartroom.Core;
+using Microsoft.Win32;
+using Markup = Chartroom.Core.Markup;
+
+namespace Chartroom.App;
+
+/// <summary>
+/// The reader: every page of the open file, top to bottom, each an image with a canvas over it where
+/// the reviewer's new comments are drawn until they are saved into a new file.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private const double PointsToDip = 96.0 / 72.0;
+    private static readonly Brush HighlightFill = new SolidColorBrush(Color.FromArgb(0x66, 0xFF, 0xE0, 0x00));
+
+    private PdfiumDocument? _doc;
+    private string? _path;
+    private readonly List<Canvas> _canvases = [];
+    private readonly List<Markup> _pending = [];
+    private Point? _dragStart;
+    private Rectangle? _band;
+
+    public MainWindow() => InitializeComponent();
+
+    /// <summary>When set, the window asks nothing, not even before unsaved comments are dropped.</summary>
+    public bool SuppressPrompts { get; set; }
+
+    /// <summary>The comments the open file already holds.</summary>
+    public IReadOnlyList<Markup> ExistingMarkups { get; private set; } = [];
+
+    /// <summary>The comments placed since the file was opened or last saved, in the order added.</summary>
+    public IReadOnlyList<Markup> PendingMarkups => _pending;
+
+    /// <summary>How many unsaved comments are drawn, across all pages.</summary>
+    public int DrawnMarkupCount => _canvases.Sum(c => c.Children.OfType<Rectangle>().Count(r => r.Tag is Markup));
+
+    public void OpenFile(string path)
+    {
+        if (!ConfirmDiscard()) return;
+        var doc = new PdfiumDocument(path);
+        IReadOnlyList<Markup> existing;
+        try { existing = Annotations.Read(path); }
+        catch { doc.Dispose(); throw; }
+
+        _doc?.Dispose();
+        _doc = doc;
+        _path = System.IO.Path.GetFullPath(path);
+        _pending.Clear();
+        _canvases.Clear();
+        PagesPanel.Children.Clear();
+        for (int i = 0; i < doc.PageCount; i++)
+        {
+            var size = doc.GetPageSize(i);
+            double w = size.Width * PointsToDip, h = size.Height * PointsToDip;
+            var canvas = new Canvas { Width = w, Height = h, Background = Brushes.Transparent };
+            canvas.MouseLeftButtonDown += OnPageMouseDown;
+            canvas.MouseMove += OnPageMouseMove;
+            canvas.MouseLeftButtonUp += OnPageMouseUp;
+            var page = new Grid { Margin = new Thickness(12), HorizontalAlignment = HorizontalAlignment.Center };
+            page.Children.Add(new Image { Source = doc.RenderPage(i, 2.0), Width = w, Height = h, Stretch = Stretch.Fill });
+            page.Children.Add(canvas);
+            PagesPanel.Children.Add(page);
+            _canvases.Add(canvas);
+        }
+        ExistingMarkups = existing;
+        CommentList.ItemsSource = existing;
+        Title = System.IO.Path.GetFileName(path) + " - Chartroom";
+        Scroller.ScrollToTop();
+    }
+
+    public void AddPendingMarkup(Markup m)
+    {
+        var canvas = _canvases[m.Page - 1];
+        bool note = m.Kind == MarkupKind.Note;
+        var shape = new Rectangle
+        {
+            Width = (note ? Annotations.NoteSize : m.Width) * PointsToDip,
+            Height = (note ? Annotations.NoteSize : m.Height) * PointsToDip,
+            Fill = note ? Brushes.Gold : HighlightFill,
+            Stroke = note ? Brushes.DarkGoldenrod : null,
+            ToolTip = note ? m.Text : null,
+            Tag = m,
+        };
+        Canvas.SetLeft(shape, m.X * PointsToDip);
+        Canvas.SetTop(shape, m.Y * PointsToDip);
+        canvas.Children.Add(shape);
+        _pending.Add(m);
+    }
+
+    /// <summary>Takes back the last unsaved comment; false when there is none.</summary>
+    public bool UndoMarkup()
+    {
+        if (_pending.Count == 0) return false;
+        var last = _pending[^1];
+        _pending.RemoveAt(_pending.Count - 1);
+        var canvas = _canvases[last.Page - 1];
+        canvas.Children.Remove(canvas.Children.OfType<Rectangle>().Last(r => ReferenceEquals(r.Tag, last)));
+        return true;
+    }
+
+    /// <summary>Writes the open file with the unsaved comments into <paramref name="path"/>. A refusal
+    /// from the Core reaches the caller, and the comments stay.</summary>
+    public void SaveCommentsTo(string path)
+    {
+        Annotations.Save(_path ?? throw new InvalidOperationException("Open a PDF first."), _pending, path);
+        foreach (var canvas in _canvases)
+            foreach (var shape in canvas.Children.OfType<Rectangle>().Where(r => r.Tag is Markup).ToList())
+                canvas.Children.Remove(shape);
+        _pending.Clear();
+    }
+
+    private bool ConfirmDiscard() =>
+        _pending.Count == 0 || SuppressPrompts ||
+        MessageBox.Show(this, $"You have {_pending.Count} unsaved comments. Discard them?", "Chartroom",
+            MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+
+    protected override void OnClosing(CancelEventArgs e)
+    {
+        if (!ConfirmDiscard()) e.Cancel = true;
+        base.OnClosing(e);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _doc?.Dispose();
+        base.OnClosed(e);
+    }
+
+    /// <summary>Runs a toolbar action; what it refuses is shown with its message.</summary>
+    private void Run(Action action)
+    {
+        try { action(); }
+        catch (Exception ex) { Report(ex); }
+    }
+
+    private void Report(Exception ex) =>
+        MessageBox.Show(this, ex.Message, "Chartroom", MessageBoxButton.OK, MessageBoxImage.Warning);
+
+    private void OnOpen(object sender, RoutedEventArgs e)
+    {
+        var dialog = new OpenFileDialog { Filter = "PDF files (*.pdf)|*.pdf" };
+        if (dialog.ShowDialog(this) == true) Run(() => OpenFile(dialog.FileName));
+    }
+
+    private void OnMode(object sender, RoutedEventArgs e)
+    {
+        if (sender == HighlightMode && HighlightMode.IsChecked == true) NoteMode.IsChecked = false;
+        if (sender == NoteMode && NoteMode.IsChecked == true) HighlightMode.IsChecked = false;
+    }
+
+    private void OnUndo(object sender, RoutedEventArgs e) => UndoMarkup();
+
+    private void OnSaveComments(object sender, RoutedEventArgs e)
+    {
+        if (_path is null) return;
+        var suggested = PageOperations.SuggestOutputPath(_path, "comments");
+        var dialog = new SaveFileDialog
+        {
+            Filter = "PDF files (*.pdf)|*.pdf",
+            InitialDirectory = System.IO.Path.GetDirectoryName(suggested),
+            FileName = System.IO.Path.GetFileName(suggested),
+        };
+        if (dialog.ShowDialog(this) == true) Run(() => SaveCommentsTo(dialog.FileName));
+    }
+
+    private void OnPageMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        var canvas = (Canvas)sender;
+        var at = e.GetPosition(canvas);
+        int page = _canvases.IndexOf(canvas) + 1;
+        if (NoteMode.IsChecked == true)
+        {
+            AddPendingMarkup(new Markup(MarkupKind.Note, page, at.X / PointsToDip, at.Y / PointsToDip,
+                Annotations.NoteSize, Annotations.NoteSize, NoteText.Text, Environment.UserName));
+        }
+        else if (HighlightMode.IsChecked == true)
+        {
+            _dragStart = at;
+            _band = new Rectangle { Stroke = Brushes.DarkGoldenrod, StrokeDashArray = [4, 2] };
+            Canvas.SetLeft(_band, at.X);
+            Canvas.SetTop(_band, at.Y);
+            canvas.Children.Add(_band);
+            canvas.CaptureMouse();
+        }
+    }
+
+    private void OnPageMouseMove(object sender, MouseEventArgs e)
+    {
+        if (_dragStart is not { } start || _band is null) return;
+        var box = new Rect(start, e.GetPosition((Canvas)sender));
+        Canvas.SetLeft(_band, box.X);
+        Canvas.SetTop(_band, box.Y);
+        _band.Width = box.Width;
+        _band.Height = box.Height;
+    }
+
+    private void OnPageMouseUp(object sender, MouseButtonEventArgs e)
+    {
+        if (_dragStart is not { } start) return;
+        var canvas = (Canvas)sender;
+        canvas.Children.Remove(_band);
+        canvas.ReleaseMouseCapture();
+        _dragStart = null;
+        _band = null;
+        var box = new Rect(start, e.GetPosition(canvas));
+        if (box.Width > 0 && box.Height > 0)
+            AddPendingMarkup(new Markup(MarkupKind.Highlight, _canvases.IndexOf(canvas) + 1,
+                box.X / PointsToDip, box.Y / PointsToDip, box.Width / PointsToDip, box.Height / PointsToDip,
+                "", Environment.UserName));
+    }
+}
