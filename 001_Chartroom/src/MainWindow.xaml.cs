@@ -18,6 +18,7 @@ public partial class MainWindow : Window
 {
     private const double PointsToDip = 96.0 / 72.0;
     private static readonly Brush HighlightFill = new SolidColorBrush(Color.FromArgb(0x66, 0xFF, 0xE0, 0x00));
+    private static readonly Brush HitFill = new SolidColorBrush(Color.FromArgb(0x55, 0xFF, 0x60, 0x00));
 
     private PdfiumDocument? _doc;
     private string? _path;
@@ -25,6 +26,7 @@ public partial class MainWindow : Window
     private readonly List<Markup> _pending = [];
     private Point? _dragStart;
     private Rectangle? _band;
+    private CancellationTokenSource? _search;
 
     public MainWindow() => InitializeComponent();
 
@@ -48,6 +50,8 @@ public partial class MainWindow : Window
         try { existing = Annotations.Read(path); }
         catch { doc.Dispose(); throw; }
 
+        _search?.Cancel();
+        SearchStatus.Text = "";
         _doc?.Dispose();
         _doc = doc;
         _path = System.IO.Path.GetFullPath(path);
@@ -142,6 +146,8 @@ public partial class MainWindow : Window
     private void Report(Exception ex) =>
         MessageBox.Show(this, ex.Message, "Chartroom", MessageBoxButton.OK, MessageBoxImage.Warning);
 
+    private void Say(string text) => MessageBox.Show(this, text, "Chartroom");
+
     private void OnOpen(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog { Filter = "PDF files (*.pdf)|*.pdf" };
@@ -213,5 +219,137 @@ public partial class MainWindow : Window
             AddPendingMarkup(new Markup(MarkupKind.Highlight, _canvases.IndexOf(canvas) + 1,
                 box.X / PointsToDip, box.Y / PointsToDip, box.Width / PointsToDip, box.Height / PointsToDip,
                 "", Environment.UserName));
+    }
+
+    /// <summary>Draws every hit of the search box's text over its page, in place of the last search's.</summary>
+    private async void OnFind(object sender, RoutedEventArgs e)
+    {
+        if (_doc is not { } doc) return;
+        _search?.Cancel();
+        foreach (var canvas in _canvases)
+            foreach (var shape in canvas.Children.OfType<Rectangle>().Where(r => r.Tag is SearchHit).ToList())
+                canvas.Children.Remove(shape);
+        var text = SearchText.Text;
+        if (text.Length == 0)
+        {
+            SearchStatus.Text = "Type the text to find.";
+            return;
+        }
+        var search = _search = new CancellationTokenSource();
+        bool matchCase = MatchCase.IsChecked == true;
+        SearchStatus.Text = "Searching…";
+        try
+        {
+            var hits = await Task.Run(() => doc.FindAll(text, matchCase, false, search.Token));
+            if (search.IsCancellationRequested) return;
+            foreach (var hit in hits)
+                foreach (var r in hit.Rects)
+                {
+                    var shape = new Rectangle
+                    {
+                        Width = r.Width * PointsToDip, Height = r.Height * PointsToDip,
+                        Fill = HitFill, IsHitTestVisible = false, Tag = hit,
+                    };
+                    Canvas.SetLeft(shape, r.X * PointsToDip);
+                    Canvas.SetTop(shape, r.Y * PointsToDip);
+                    _canvases[hit.Page].Children.Add(shape);
+                }
+            SearchStatus.Text = hits.Count == 1 ? "1 match" : $"{hits.Count} matches";
+            if (hits.Count > 0)
+            {
+                var first = hits[0].Rects.FirstOrDefault();
+                _canvases[hits[0].Page].BringIntoView(new Rect(first.X * PointsToDip, first.Y * PointsToDip,
+                    first.Width * PointsToDip, first.Height * PointsToDip));
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
+        {
+            if (doc != _doc) return; // another file was opened meanwhile
+            SearchStatus.Text = "";
+            Report(ex);
+        }
+    }
+
+    private void OnPrint(object sender, RoutedEventArgs e)
+    {
+        if (_doc is not { } doc) return;
+        var dialog = new PrintDialog
+        {
+            UserPageRangeEnabled = true,
+            MinPage = 1,
+            MaxPage = (uint)doc.PageCount,
+            PageRange = new PageRange(1, doc.PageCount),
+        };
+        if (dialog.ShowDialog() != true) return;
+        Run(() =>
+        {
+            var range = dialog.PageRangeSelection == PageRangeSelection.UserPages ? dialog.PageRange : new PageRange(1, doc.PageCount);
+            var pages = Enumerable.Range(range.PageFrom - 1, range.PageTo - range.PageFrom + 1).ToList();
+            var paper = new Size(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
+            var area = dialog.PrintQueue.GetPrintCapabilities(dialog.PrintTicket).PageImageableArea;
+            var printable = area is null ? Rect.Empty : new Rect(area.OriginWidth, area.OriginHeight, area.ExtentWidth, area.ExtentHeight);
+            dialog.PrintDocument(new PdfPrintPaginator(doc, pages, paper, printable), Title);
+        });
+    }
+
+    private void OnPageTool(object sender, RoutedEventArgs e) => Run(() => ApplyPageTool((PageTool)((Button)sender).Tag));
+
+    /// <summary>Applies <paramref name="tool"/> to the pages in the Pages box, writing a new file next to the
+    /// open one and opening it; Extract says where it wrote and keeps the open file.</summary>
+    private void ApplyPageTool(PageTool tool)
+    {
+        if (_path is not { } input || _doc is null) return;
+        var pages = PageOperations.ParsePageRange(PagesText.Text, _doc.PageCount);
+        var output = PageOperations.SuggestOutputPath(input, tool.ToString());
+        switch (tool)
+        {
+            case PageTool.RotateRight: PageOperations.RotatePages(input, pages, 90, output); break;
+            case PageTool.RotateLeft: PageOperations.RotatePages(input, pages, -90, output); break;
+            case PageTool.Rotate180: PageOperations.RotatePages(input, pages, 180, output); break;
+            case PageTool.Delete: PageOperations.DeletePages(input, pages, output); break;
+            case PageTool.Extract:
+                PageOperations.ExtractPages(input, pages, output);
+                Say("The pages were extracted to " + output + ".");
+                return;
+            case PageTool.Move:
+                if (!int.TryParse(AfterText.Text, out int after))
+                    throw new FormatException($"\"{AfterText.Text}\" isn't a page number.");
+                PageOperations.MovePages(input, pages, after, output);
+                break;
+        }
+        OpenFile(output);
+    }
+
+    private async void OnEmail(object sender, RoutedEventArgs e)
+    {
+        if (_path is null) return;
+        try { Say((await EmailSender.SendAsync(_path)).Message); }
+        catch (Exception ex) { Report(ex); }
+    }
+
+    private async void OnCheckUpdates(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            if (AppUpdates.ConfiguredFeed() is not { } feed)
+            {
+                Say("No update feed is configured.");
+                return;
+            }
+            var info = await Updater.CheckAsync(feed, AppUpdates.Http);
+            if (!Updater.IsNewer(info.Version, AppUpdates.Current))
+            {
+                Say($"Chartroom {AppUpdates.Current} is up to date.");
+                return;
+            }
+            if (MessageBox.Show(this, $"Chartroom {info.Version} is available.\n\n{info.Notes}\n\nDownload and install it now?",
+                    "Chartroom", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+            var path = await Updater.DownloadAsync(info, AppUpdates.DownloadFolder, AppUpdates.Http);
+            AppUpdates.LaunchInstaller(path);
+            Application.Current.Shutdown();
+        }
+        catch (Exception ex) { Report(ex); }
     }
 }
