@@ -42,7 +42,7 @@ try
             Console.WriteLine("wrote " + args[3]);
             break;
         case "delete":
-            PageOperations.DeletePages(args[1], Range(args[1], args[2]).ToList(), args[3]);
+            PageOperations.DeletePages(args[1], Range(args[1], args[2]), args[3]);
             Console.WriteLine("wrote " + args[3]);
             break;
         case "move":
@@ -50,7 +50,7 @@ try
             Console.WriteLine("wrote " + args[4]);
             break;
         case "rotate":
-            PageOperations.RotatePages(args[1], Range(args[1], args[2]).ToList(), int.Parse(args[3]), args[4]);
+            PageOperations.RotatePages(args[1], Range(args[1], args[2]), int.Parse(args[3]), args[4]);
             Console.WriteLine("wrote " + args[4]);
             break;
         case "split":
