@@ -113,10 +113,16 @@ public partial class MainWindow : Window
     public void SaveCommentsTo(string path)
     {
         Annotations.Save(_path ?? throw new InvalidOperationException("Open a PDF first."), _pending, path);
-        foreach (var canvas in _canvases)
-            foreach (var shape in canvas.Children.OfType<Rectangle>().Where(r => r.Tag is Markup).ToList())
-                canvas.Children.Remove(shape);
+        RemoveDrawn<Markup>();
         _pending.Clear();
+    }
+
+    /// <summary>Takes every drawing tagged with a <typeparamref name="T"/> off the pages.</summary>
+    private void RemoveDrawn<T>()
+    {
+        foreach (var canvas in _canvases)
+            foreach (var shape in canvas.Children.OfType<Rectangle>().Where(r => r.Tag is T).ToList())
+                canvas.Children.Remove(shape);
     }
 
     private bool ConfirmDiscard() =>
@@ -226,9 +232,7 @@ public partial class MainWindow : Window
     {
         if (_doc is not { } doc) return;
         _search?.Cancel();
-        foreach (var canvas in _canvases)
-            foreach (var shape in canvas.Children.OfType<Rectangle>().Where(r => r.Tag is SearchHit).ToList())
-                canvas.Children.Remove(shape);
+        RemoveDrawn<SearchHit>();
         var text = SearchText.Text;
         if (text.Length == 0)
         {
