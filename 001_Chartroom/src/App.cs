@@ -55,7 +55,7 @@ public partial class App
 
         if (e.Args.Length > 0 && File.Exists(e.Args[0]))
         {
-            window.OpenFile(e.Args[0]);
+            window.Run(() => window.OpenFile(e.Args[0]));
         }
     }
 }

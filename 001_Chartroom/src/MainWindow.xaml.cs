@@ -142,8 +142,9 @@ public partial class MainWindow : Window
         base.OnClosed(e);
     }
 
-    /// <summary>Runs a toolbar action; what it refuses is shown with its message.</summary>
-    private void Run(Action action)
+    /// <summary>Runs a toolbar action, or the opening of the file named at start; what it refuses is shown
+    /// with its message.</summary>
+    internal void Run(Action action)
     {
         try { action(); }
         catch (Exception ex) { Report(ex); }
@@ -351,8 +352,9 @@ public partial class MainWindow : Window
                     "Chartroom", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
             var path = await Updater.DownloadAsync(info, AppUpdates.DownloadFolder, AppUpdates.Http);
+            Close(); // asks first when unsaved comments would be lost
+            if (IsVisible) return;
             AppUpdates.LaunchInstaller(path);
-            Application.Current.Shutdown();
         }
         catch (Exception ex) { Report(ex); }
     }

@@ -30,13 +30,12 @@ public static class Signatures
         var geometry = Annotations.Geometry.Of(target);
         var (left, bottom, right, top) = geometry.ToPdf(x, y, w, h);
 
-        // PDF y grows upward from the MediaBox's bottom edge, which is not always
-        // zero; the drawing surface measures down from the top.
+        // PDF y grows upward; the drawing surface measures down from the MediaBox's
+        // height in user space, whatever corner the box starts at.
         var box = target.MediaBox;
-        double sbLeft = Math.Min(box.X1, box.X2), sbBottom = Math.Min(box.Y1, box.Y2);
         double height = Math.Abs(box.Y2 - box.Y1);
-        double cx = (left + right) / 2 - sbLeft;
-        double cy = sbBottom + height - (bottom + top) / 2;
+        double cx = (left + right) / 2;
+        double cy = height - (bottom + top) / 2;
 
         // PDFsharp draws the raw MediaBox in default user space and applies /Rotate to
         // the matrix, which honours it twice: the picture would land twice as far from
