@@ -54,12 +54,12 @@ public class SignaturesTests : InTempFolder
     }
 
     [Fact]
-    public void The_picture_fills_its_box_on_a_turned_page_whose_box_is_off_the_origin()
+    public void The_picture_fills_its_box_on_a_turned_landscape_page_whose_box_is_off_the_origin()
     {
         var input = MakePdf("in.pdf", 300);
         using (var doc = PdfReader.Open(input, PdfDocumentOpenMode.Modify))
         {
-            doc.Pages[0].MediaBox = new PdfRectangle(new XPoint(100, 200), new XPoint(400, 600));
+            doc.Pages[0].MediaBox = new PdfRectangle(new XPoint(100, 200), new XPoint(600, 500));
             doc.Pages[0].Rotate = 90;
             doc.Save(PathOf("offset.pdf"));
         }

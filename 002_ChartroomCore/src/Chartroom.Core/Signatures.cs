@@ -40,14 +40,14 @@ public static class Signatures
         // PDFsharp draws the raw MediaBox in default user space and applies /Rotate to
         // the matrix, which honours it twice: the picture would land twice as far from
         // the point as intended and spin with the page. So this one page is squared up
-        // while it is drawn and given back afterwards.
+        // while it is drawn and given back afterwards. Its orientation is left as it is:
+        // setting one swaps the sides of a MediaBox of the other shape.
         int rotation = geometry.Rotate;
         var orientation = target.Orientation;
 
         using var imageStream = new MemoryStream(png);
         var image = XImage.FromStream(imageStream);
         target.Rotate = 0;
-        target.Orientation = PageOrientation.Portrait;
         try
         {
             using var g = XGraphics.FromPdfPage(target);
