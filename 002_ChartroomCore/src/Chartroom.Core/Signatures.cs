@@ -1,4 +1,3 @@
-using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
 
@@ -43,7 +42,6 @@ public static class Signatures
         // while it is drawn and given back afterwards. Its orientation is left as it is:
         // setting one swaps the sides of a MediaBox of the other shape.
         int rotation = geometry.Rotate;
-        var orientation = target.Orientation;
 
         using var imageStream = new MemoryStream(png);
         var image = XImage.FromStream(imageStream);
@@ -58,7 +56,6 @@ public static class Signatures
         finally
         {
             target.Rotate = rotation;
-            target.Orientation = orientation;
         }
         doc.Save(output);
     }
