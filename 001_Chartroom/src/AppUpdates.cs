@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Chartroom.Core;
 
 namespace Chartroom.App;

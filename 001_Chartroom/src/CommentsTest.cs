@@ -1,7 +1,5 @@
 using Chartroom.Core;
 using Markup = Chartroom.Core.Markup;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.Annotations;
 
 namespace Chartroom.App;
 

@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace Chartroom.App;
 
 internal enum EmailRoute { Outlook, Mapi, Fallback, Cancelled }

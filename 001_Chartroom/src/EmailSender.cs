@@ -23,7 +23,7 @@ internal static class EmailSender
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             using var parent = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            if (parent.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE")?.GetValue(null) as string is { } value
+            if (parent.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE")?.GetValue(null) is string value
                 && File.Exists(value.Trim('"')))
             {
                 return value.Trim('"');

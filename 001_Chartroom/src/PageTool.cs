@@ -1,7 +1,3 @@
-using Chartroom.Core;
-using PDFiumCore;
-using System.Windows;
-
 namespace Chartroom.App;
 
 /// <summary>A page operation applied to the in-memory recipe.</summary>

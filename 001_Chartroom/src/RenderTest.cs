@@ -1,5 +1,3 @@
-using PDFiumCore;
-using System.IO;
 using System.Windows.Media.Imaging;
 
 namespace Chartroom.App;

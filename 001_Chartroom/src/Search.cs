@@ -1,4 +1,3 @@
-using PDFiumCore;
 using System.Windows;
 
 namespace Chartroom.App;

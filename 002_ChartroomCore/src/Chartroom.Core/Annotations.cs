@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
-using System.Text;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -54,7 +52,7 @@ public static class Annotations
         for (var p = 0; p < doc.PageCount; p++)
         {
             var page = doc.Pages[p];
-            var annots = ((PdfDictionary)page).Elements.GetArray("/Annots");
+            var annots = page.Elements.GetArray("/Annots");
             if (annots is null) continue;
 
             var geo = Geometry.Of(page);
@@ -166,11 +164,11 @@ public static class Annotations
 
             doc.Internals.AddObject(annot);
             annot.Elements["/P"] = page.Reference;
-            var annots = ((PdfDictionary)page).Elements.GetArray("/Annots");
+            var annots = page.Elements.GetArray("/Annots");
             if (annots is null)
             {
                 annots = new PdfArray(doc);
-                ((PdfDictionary)page).Elements["/Annots"] = annots;
+                page.Elements["/Annots"] = annots;
             }
             annots.Elements.Add(annot.Reference);
         }
@@ -198,8 +196,8 @@ public static class Annotations
             // The CropBox, when present, is what the page shows. Either box may list its
             // corners in any order, so the origin is the smaller corner and the size the
             // absolute difference.
-            var box = ((PdfDictionary)page).Elements.ContainsKey("/CropBox")
-                ? ((PdfDictionary)page).Elements.GetRectangle("/CropBox")
+            var box = page.Elements.ContainsKey("/CropBox")
+                ? page.Elements.GetRectangle("/CropBox")
                 : page.MediaBox;
             return new(Math.Min(box.X1, box.X2), Math.Min(box.Y1, box.Y2),
                        Math.Abs(box.X2 - box.X1), Math.Abs(box.Y2 - box.Y1), ((page.Rotate % 360) + 360) % 360);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -218,7 +217,7 @@ public static class Forms
         var pageOf = new Dictionary<PdfDictionary, int>(ReferenceEqualityComparer.Instance);
         for (var p = 0; p < doc.PageCount; p++)
         {
-            if (Deref(((PdfDictionary)doc.Pages[p]).Elements["/Annots"]) is PdfArray annots)
+            if (Deref(doc.Pages[p].Elements["/Annots"]) is PdfArray annots)
                 foreach (var a in annots.Elements)
                     if (Deref(a) is PdfDictionary d) pageOf.TryAdd(d, p + 1);
         }
