@@ -8,8 +8,8 @@ public partial class App
     {
         if (e.Args.Length is 3 or 4 && e.Args[0] == "--render-test")
         {
-            var scale = e.Args.Length == 4 && int.TryParse(e.Args[3], out var s) ? s : 1;
-            Shutdown(RenderTest.Run(e.Args[1], e.Args[2], scale));
+            var page = e.Args.Length == 4 && int.TryParse(e.Args[3], out var number) ? number : 1;
+            Shutdown(RenderTest.Run(e.Args[1], e.Args[2], page));
             return;
         }
 

@@ -1,4 +1,4 @@
 namespace Chartroom.App;
 
-/// <summary>A page operation applied to the in-memory recipe.</summary>
+/// <summary>A page operation of the Pages toolbar; each writes a new file.</summary>
 public enum PageTool { RotateRight, RotateLeft, Rotate180, Delete, Extract, Move }

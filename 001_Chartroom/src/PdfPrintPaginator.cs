@@ -41,9 +41,9 @@ internal sealed class PdfPrintPaginator : DocumentPaginator
 
     public override DocumentPage GetPage(int pageNumber)
     {
-        var doc  = _doc.GetPageSize(_pages[pageNumber]);
-        double w = doc.Width * PointsToDip, h = doc.Height * PointsToDip;
-        bool rot = NeedsRotation(doc, _area);
+        var size = _doc.GetPageSize(_pages[pageNumber]);
+        double w = size.Width * PointsToDip, h = size.Height * PointsToDip;
+        bool rot = NeedsRotation(size, _area);
 
         double scale = rot
             ? Math.Min(_area.Width / h, _area.Height / w)

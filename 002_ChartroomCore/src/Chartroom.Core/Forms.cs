@@ -132,14 +132,14 @@ public static class Forms
         }
         content.Append("ET Q EMC");
 
-        var font1 = new PdfDictionary(doc);
-        font1.Elements["/Type"] = new PdfName("/Font");
-        font1.Elements["/Subtype"] = new PdfName("/Type1");
-        font1.Elements["/BaseFont"] = new PdfName("/Helvetica");
-        font1.Elements["/Encoding"] = new PdfName("/WinAnsiEncoding");
+        var helvetica = new PdfDictionary(doc);
+        helvetica.Elements["/Type"] = new PdfName("/Font");
+        helvetica.Elements["/Subtype"] = new PdfName("/Type1");
+        helvetica.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        helvetica.Elements["/Encoding"] = new PdfName("/WinAnsiEncoding");
 
         var fonts = new PdfDictionary(doc);
-        fonts.Elements["/Helv"] = font1;
+        fonts.Elements["/Helv"] = helvetica;
         var resources = new PdfDictionary(doc);
         resources.Elements["/Font"] = fonts;
 

@@ -62,11 +62,10 @@ public static class PageOperations
     public static void Reorder(string input, IReadOnlyList<int> newOrder, string output)
     {
         int count = GetPageCount(input);
-        var seen = newOrder == null
-            ? false
-            : newOrder.Count == count
-                && newOrder.OrderBy(x => x).SequenceEqual(Enumerable.Range(1, count));
-        if (!seen)
+        var valid = newOrder != null
+            && newOrder.Count == count
+            && newOrder.OrderBy(x => x).SequenceEqual(Enumerable.Range(1, count));
+        if (!valid)
             throw new ArgumentException(
                 $"The new order must list each of the {count} pages exactly once.", nameof(newOrder));
         ExtractPages(input, newOrder, output);
