@@ -41,12 +41,12 @@ internal static class CommentsTest
             Assert(window.ExistingMarkups.Count == 0, "new file has no comments");
 
             window.AddPendingMarkup(new Markup(MarkupKind.Highlight, 1, 72, 72, 200, 40, "", "test", ""));
-            window.AddPendingMarkup(new Markup(MarkupKind.Note, 1, 400, 100, 24, 24, "Test note é ✓", "test", ""));
+            window.AddPendingMarkup(new Markup(MarkupKind.Note, 1, 400, 100, Annotations.NoteSize, Annotations.NoteSize, "Test note é ✓", "test", ""));
             Assert(window.PendingMarkups.Count == 2 && window.DrawnMarkupCount == 2, $"two pending and drawn ({window.PendingMarkups.Count}/{window.DrawnMarkupCount})");
 
             Assert(window.UndoMarkup() && window.PendingMarkups.Count == 1 && window.DrawnMarkupCount == 1, "undo removes the last one");
 
-            window.AddPendingMarkup(new Markup(MarkupKind.Note, 1, 400, 100, 24, 24, "Test note é ✓", "test", ""));
+            window.AddPendingMarkup(new Markup(MarkupKind.Note, 1, 400, 100, Annotations.NoteSize, Annotations.NoteSize, "Test note é ✓", "test", ""));
             window.AddPendingMarkup(new Markup(MarkupKind.Highlight, 2, 100, 100, 300, 60, "", "test", ""));
             Assert(window.DrawnMarkupCount == 3, $"three drawn across two pages ({window.DrawnMarkupCount})");
 

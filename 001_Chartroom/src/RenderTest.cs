@@ -12,9 +12,7 @@ internal static class RenderTest
         try
         {
             using var doc = new PdfiumDocument(input);
-            var pagesTxt = output + ".pages.txt";
-            int count = doc.PageCount;
-            File.WriteAllText(pagesTxt, count.ToString());
+            File.WriteAllText(output + ".pages.txt", doc.PageCount.ToString());
             if (pageNumber < 1 || pageNumber > doc.PageCount)
                 return 2;
             BitmapSource bmp = doc.RenderPage(pageNumber - 1, 2.0);

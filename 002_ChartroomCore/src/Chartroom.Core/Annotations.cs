@@ -19,10 +19,7 @@ public sealed record Markup(
     double X, double Y, double Width, double Height,
     string Text = "",
     string Author = "",
-    string Id = "")
-{
-    public int Page { get; init; } = Page;
-}
+    string Id = "");
 
 /// <summary>
 /// Reading and writing the reviewer's comments: pull the <c>/Highlight</c> and <c>/Text</c>
@@ -181,8 +178,7 @@ public static class Annotations
         using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         if (page < 1 || page > doc.PageCount)
             throw new ArgumentOutOfRangeException(nameof(page), $"Page {page} doesn't exist; this document has {doc.PageCount} pages.");
-        var geo = Geometry.Of(doc.Pages[page - 1]);
-        return geo.DisplaySize;
+        return Geometry.Of(doc.Pages[page - 1]).DisplaySize;
     }
 
     private static PdfArray Numbers(PdfDocument doc, params double[] values)

@@ -30,8 +30,8 @@ public static class SamplePdfs
         agree.Elements["/AS"] = new PdfName("/Off");
 
         var states = new PdfDictionary(doc);
-        states.Elements["/Yes"] = Appearance(doc, 18, 18, "0 0 0 rg 3 3 12 12 re f").Reference;
-        states.Elements["/Off"] = Appearance(doc, 18, 18, " ").Reference;
+        states.Elements["/Yes"] = Appearance(doc, AgreeBox.W, AgreeBox.H, "0 0 0 rg 3 3 12 12 re f").Reference;
+        states.Elements["/Off"] = Appearance(doc, AgreeBox.W, AgreeBox.H, " ").Reference;
         var agreeAp = new PdfDictionary(doc);
         agreeAp.Elements["/N"] = states;
         agree.Elements["/AP"] = agreeAp;
